@@ -1,0 +1,9 @@
+namespace SafeLib.SecurityCheck
+{
+    public enum SecurityHintLevel
+    {
+        TODO,
+        CRITICAL,
+        HINT
+    }
+}
