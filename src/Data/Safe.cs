@@ -181,11 +181,6 @@ namespace SafeLib.Data
             }
         }
 
-        ~Safe()
-        {
-            Dispose();
-        }
-
         public void Close()
         {
             if (_database == null)

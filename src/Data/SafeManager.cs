@@ -10,6 +10,7 @@ using Help;
 using SafeLib.Helpers.Import;
 using Log;
 using SafeLib.Data;
+using SafeLib.Database;
 using MessageBoxResult = System.Windows.MessageBoxResult;
 using OpenFileDialog = System.Windows.Forms.OpenFileDialog;
 

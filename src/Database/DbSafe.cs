@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Help;
 using Log.Exceptions;
 using SafeLib.Data;
-using SafeLib.Database.SyncTable;
 using SafeLib.Helpers;
 using System;
 using System.Data;

@@ -26,7 +26,7 @@ namespace SafeLib.Database {
         /// new row. The entry is returned either way.
         /// </summary>
         public DbUriTableEntry AddUri(ApmSecureString eUri, string uriEntryUuid = null ) {
-            var retVal = new DbUriTableEntry( value: eUri, connection: _connection, encryptionPassword: _databasePassword );
+            var retVal = new DbUriTableEntry( eAddress: eUri, connection: _connection, safePassword: _databasePassword );
 
             if( !retVal.Exists ) {
                 retVal.Flush( uriEntryUuid );
@@ -41,7 +41,7 @@ namespace SafeLib.Database {
         /// <param name="uriId">The URI identifier.</param>
         /// <returns>Entry</returns>
         public DbUriTableEntry GetEntry(string uriId) {
-            return new DbUriTableEntry(encryptionPassword: _databasePassword, connection: _connection, id: uriId);
+            return new DbUriTableEntry(safePassword: _databasePassword, connection: _connection, id: uriId);
         }
 
         /// <summary>

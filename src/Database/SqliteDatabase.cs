@@ -7,7 +7,6 @@ using Log.Exceptions;
 using SafeLib.Data;
 using SafeLib.Database.Exceptions;
 using SafeLib.Helpers;
-using SafeLib.Database.SyncTable;
 using SafeLib.Database;
 using System.Collections.Generic;
 
@@ -215,10 +214,6 @@ namespace SafeLib.Database {
                 command.CommandText = schema;
                 command.ExecuteScalar();
             }
-        }
-
-        ~SqliteDatabase() {
-            Dispose();
         }
 
         internal static SQLiteConnection CreateConnection( Uri filePath ) {

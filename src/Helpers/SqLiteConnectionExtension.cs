@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Log.Exceptions;
 using Log.Logger;
+using SafeLib.Database.Exceptions;
 
 namespace SafeLib.Helpers
 {

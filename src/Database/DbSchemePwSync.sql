@@ -1,0 +1,1 @@
+CREATE TABLE syncsafeinfo (id TEXT PRIMARY KEY, safeid TEXT, syncstamp INTEGER, status INTEGER);
