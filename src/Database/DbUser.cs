@@ -87,7 +87,7 @@ namespace SafeLib.Database {
                 }
             }
 
-            throw new ApmException( "No user entry found.", ApmErrorType.UNEXPECTED );
+            throw new ApmException( "No user entry found.", ApmErrorType.NO_DATA );
         }
 
         public void Delete(DbUserEntry dbUserEntry) {

@@ -37,10 +37,9 @@ namespace SafeLib.Database {
         }
 
         /// <summary>
-        /// This is static, so all instances share it, and every new SqliteDatabase replaces the
-        /// Safe the others use.
+        /// The Safe this database belongs to; its events and status go to it alone.
         /// </summary>
-        protected static Safe Safe { get; private set; }
+        protected Safe Safe { get; private set; }
 
         /// <summary>
         /// CreateDbSafe or LoadDbSafe must run first; until then DbSafe is null.
