@@ -71,8 +71,8 @@ namespace SafeLib.Database
         /// </summary>
         public long SyncId
         {
-            // If there is no sync row for this entry (NO_DATA), its timestamp is renewed and the
-            // sync id is read again. Any other error is thrown again.
+            // If there is no sync row for this entry (GetEntryWithUuid's DatabaseException), its
+            // timestamp is renewed and the sync id is read again. Any other error is thrown again.
             get
             {
                 try
@@ -81,7 +81,7 @@ namespace SafeLib.Database
                 }
                 catch (ApmException ex)
                 {
-                    if (ex.ErrorType == ApmErrorType.NO_DATA)
+                    if (ex.ErrorType == ApmErrorType.DatabaseException)
                     {
                         _dbPwdata.SyncTable.RenewSyncTableTimeStampForPwDataEntry(_id);
                         return _dbPwdata.SyncTable.GetSyncId(_id);
@@ -570,9 +570,10 @@ namespace SafeLib.Database
             }
 
             UpdatePassword(otherPassword.Password, false);
-            SyncId = otherPassword.SyncId;
             UpdateTitle(otherPassword.Title, false);
             UpdateUserName(otherPassword.UserName, false);
+            // Last, since each update above stamps the entry anew.
+            SyncId = otherPassword.SyncId;
             // The update calls write straight to the database, so every cached field is cleared
             // and the next reads return the merged values.
             ResetMembers();
