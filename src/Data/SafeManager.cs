@@ -470,12 +470,13 @@ namespace SafeLib.Data
 		}
 
 		/// <summary>
-		/// The safe is closed first so its file is not held open during the copy.
+		/// The safe is disposed first so its file is not held open during the copy, and the
+		/// reload then lists a new, usable Safe for a file that stays.
 		/// </summary>
 		public bool ExportSafe(Safe safe, string destinationFile, bool copy)
 		{
 			string sourceFile = safe.SafeFile.LocalPath;
-			safe.Close();
+			safe.Dispose();
 			var success = MoveFile(new FileInfo(sourceFile), new FileInfo(destinationFile), copy);
 			ReloadAllSafes();
 			return success;
