@@ -14,7 +14,7 @@ namespace Help
 
         public ApmSecureString(IEnumerable<char> text, bool isEncrypted)
         {
-            foreach (var c in text ?? "")
+            foreach (var c in text)
                 SecureString.AppendChar(c);
         }
 
