@@ -262,6 +262,13 @@ namespace SafeLib.Database {
         /// </summary>
         public void LoadDbSafe() {
             DbSafe = new DbSafe( connection: _connection, safe: Safe );
+            // A file from another computer, or one given a new id, has no sync row here yet; it
+            // gets one as a new safe does.
+            try {
+                DbSafeSyncTable.Instance.GetSyncId( DbSafe.Id );
+            } catch( ApmException ex ) when( ex.ErrorType == ApmErrorType.DatabaseException ) {
+                DbSafeSyncTable.Instance.AddNewEntry( DbSafe.Id, Safe );
+            }
         }
 
         /// <summary>

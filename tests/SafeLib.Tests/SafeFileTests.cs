@@ -118,13 +118,19 @@ namespace SafeLib.Tests
         [Fact]
         public void ChangedIdMakesACopyADifferentSafe()
         {
-            var safe = CreateSafe("Home");
+            var safe = Open(CreateSafe("Home"));
+            safe.AddPassword("Mail", new Help.ApmSecureString("mail.example"), null, new Password("pw"), "", null);
             var copy = Path.Combine(_elsewhere, "copy.aps");
             File.Copy(safe.SafeFile.LocalPath, copy);
 
             Assert.True(Manager.IsExistingSafeWithSameId(copy));
             Manager.ChangeIdOfSafe(copy);
             Assert.False(Manager.IsExistingSafeWithSameId(copy));
+
+            // The copy has no sync row under its new id until it is loaded; then it unlocks.
+            Manager.ImportSafeBackup(copy);
+            var restored = Open(Manager.GetAllSafeItems().Single(s => s.Id != safe.Id));
+            Assert.Equal("pw", restored.Passwords.Single().Password.GetString());
         }
     }
 }
