@@ -5,6 +5,7 @@ using Log.Logger;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
@@ -27,11 +28,10 @@ namespace SafeLib.Data
             byte[] saltValueBytes = Encoding.UTF8.GetBytes(salt);
 
             // Convert plainText into a byte array
-            var plainTextListBytes = new List<byte>();
-            foreach (var c in plainText)
-            {
-                plainTextListBytes.AddRange(Encoding.UTF8.GetBytes(c.ToString()));
-            }
+            // The characters are encoded together, so a surrogate pair becomes one UTF-8 sequence.
+            var plainTextChars = plainText.ToArray();
+            var plainTextListBytes = new List<byte>(Encoding.UTF8.GetBytes(plainTextChars));
+            plainTextChars.ClearArray();
 
             // First, we must create a password, from which the key will be derived.
             // This password will be generated from the specified passphrase and 
@@ -165,6 +165,7 @@ namespace SafeLib.Data
                         }
                         catch (Exception)
                         {
+                            throw;
                         }
 
                         memoryStream.Close();

@@ -97,7 +97,7 @@ namespace SafeLib.SecurityCheck
 
         private static void CheckVirtualKeyboad(bool usingVirtualKeyboard, IList<PasswordSecurityHint> list)
         {
-            if (usingVirtualKeyboard == false)
+            if (usingVirtualKeyboard)
             {
                 return;
             }

@@ -9,7 +9,7 @@ namespace SafeLib.Tests
 {
     public class PasswordTests
     {
-        private static SecurityHint[] Hints(string entry, string confirmation, bool virtualKeyboard = false)
+        private static SecurityHint[] Hints(string entry, string confirmation, bool virtualKeyboard = true)
         {
             return new PasswordChecker().CheckPasswordSecurity(new Password(entry), new Password(confirmation), virtualKeyboard)
                 .Select(h => h.HintType).ToArray();
@@ -20,7 +20,7 @@ namespace SafeLib.Tests
         {
             Assert.Equal(new[] { SecurityHint.REPEAT_PASSWORD, SecurityHint.LESS_THAN_5_LETTERS, SecurityHint.DIFFERENT_PASSWORDS,
                 SecurityHint.USE_VIRTUAL_KEYBOARD, SecurityHint.USE_NUBERS_OR_SPECIAL_CHARS, SecurityHint.USE_UPPER_AND_LOWER_CASE_LETTERS },
-                Hints("abc", "", true));
+                Hints("abc", "", false));
             Assert.Empty(Hints("Good-Pass", "Good-Pass"));
         }
 
