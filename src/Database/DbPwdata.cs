@@ -46,15 +46,19 @@ namespace SafeLib.Database
         public DbUriTable DbUrisTable { private get; set; }
 
         /// <summary>
-        /// Setting this also hands the password to the users table, so user names are decrypted
-        /// with the same key as the entries of this safe.
+        /// Setting this also hands the password to the users, uri and category tables, so every
+        /// field is decrypted with the same key as the entries of this safe. The cached entries
+        /// are dropped, so the next read builds them with the new key.
         /// </summary>
         public Password DecryptionPassword
         {
             set
             {
                 _safePassword = value;
+                _passwords = null;
                 UsersTable.DecryptionPassword = value;
+                DbUrisTable = new DbUriTable(value, _connection);
+                DbCategoriesTable = new DbCategoryTable(value, _connection, Safe);
             }
         }
 
@@ -235,9 +239,8 @@ namespace SafeLib.Database
                     insertCommand.ExecuteNonQuery();
                 }
 
-                // If the commit fails, the error is logged and the transaction is rolled back, but
-                // the exception is not thrown again. The sync-table row below is still added for
-                // the id.
+                // If the commit fails, the error is logged, the transaction is rolled back and
+                // the exception is thrown again, so no sync-table row is added for the id.
                 try
                 {
                     SqLiteConnectionExtension.Commit(tr);
@@ -248,6 +251,7 @@ namespace SafeLib.Database
                     ErrorHandler.LogException(ex);
                     ErrorHandler.LogErrorMessage("Error on 'INSERT INTO pwdata'. Rollback.");
                     tr.Rollback();
+                    throw;
                 }
             }
 

@@ -153,7 +153,7 @@ namespace SafeLib.Database
             // These setters write the value exactly as given, with no encryption, because they
             // expect an already encrypted string.
             get { return _title ?? (_title = QueryTitle()); }
-            set { UpdateTitle(value, false); }
+            set { _title = UpdateTitle(value, false); }
         }
 
         /// <summary>

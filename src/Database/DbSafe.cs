@@ -144,9 +144,11 @@ namespace SafeLib.Database {
             set {
                 _databasePassword = value;
                 // A password table loaded later takes _databasePassword when it is created, so
-                // only an already loaded one needs the new value here.
+                // only an already loaded one needs the new value here, and the category table is
+                // taken from it again.
                 if( _dbPwdata != null ) {
                     _dbPwdata.DecryptionPassword = value;
+                    _dbCategoryTable = null;
                 }
             }
         }
@@ -326,10 +328,10 @@ namespace SafeLib.Database {
                     if( isNew ) {
                         // A server uuid keeps the same id on both sides; otherwise a new one is
                         // generated. The sync entry goes to the separate sync database, outside
-                        // this transaction.
+                        // this transaction, once the row is stored.
                         string safeId = _uuidLoadedFromServer ?? UniqueIdGenerator.Instance.GetBase32UniqueId();
                         cmd.Parameters.Add( new SQLiteParameter( "@id", safeId ) );
-                        DbSafeSyncTable.Instance.AddNewEntry( safeId, Safe, syncId );
+                        _id = safeId;
                     } else {
                         cmd.Parameters.Add( new SQLiteParameter( "@id",  _id ) );
                     }
@@ -338,6 +340,9 @@ namespace SafeLib.Database {
                 }
 
                 SqLiteConnectionExtension.Commit( connect );
+            }
+            if( isNew ) {
+                DbSafeSyncTable.Instance.AddNewEntry( _id, Safe, syncId );
             }
         }
 
@@ -357,7 +362,7 @@ namespace SafeLib.Database {
 
         private void UpdateId( string value ) {
             // The row is found by the current Id, and then its id column is replaced.
-            _connection.UpdateValue( "safe", "id", value, Id );
+            _id = _connection.UpdateValue( "safe", "id", value, Id );
         }
 
         private bool QuereyIsDirty() {

@@ -110,9 +110,9 @@ namespace SafeLib.Database
         {
             var syncTableEntry = GetEntryWithUuid(safeUuid);
             if (syncTableEntry == null) return;
-            // Listeners are notified before the row is actually marked deleted.
-            safe.InvokeSafeDataUpdated(new SafeDataUpdatedEventArgs(SafeDataEventType.CLOUD_STATUS_UPDATED, safe));
+            // Listeners are notified once the row is marked deleted.
             syncTableEntry.Delete();
+            safe.InvokeSafeDataUpdated(new SafeDataUpdatedEventArgs(SafeDataEventType.CLOUD_STATUS_UPDATED, safe));
         }
 
         public SyncStatus GetSyncStatus(string uuid)

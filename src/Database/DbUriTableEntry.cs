@@ -161,6 +161,7 @@ namespace SafeLib.Database
                     e.LogException();
                     ErrorHandler.LogErrorMessage("Error on 'INSERT INTO uri'. Rollback.");
                     transaction.Rollback();
+                    throw;
                 }
             }
         }

@@ -33,8 +33,8 @@ namespace SafeLib.Database {
         #region Public Methods
 
         /// <summary>
-        /// The name is stored as given. A provided userEntryUuid is used as the id; otherwise one
-        /// is generated. The id written is returned.
+        /// The name and email are stored as given. A provided userEntryUuid is used as the id;
+        /// otherwise one is generated. The id written is returned.
         /// </summary>
         public string AddNewUser(string eUserName, string eEmail = null, string userEntryUuid = null) {
 
@@ -43,11 +43,12 @@ namespace SafeLib.Database {
 
                 string id = null;
                 using(var connect = _connection.BeginTransaction()) {
-                    using(var cmd = new SQLiteCommand( "INSERT INTO user (id, name) VALUES (@id, @name);", _connection)) {
+                    using(var cmd = new SQLiteCommand( "INSERT INTO user (id, name, email) VALUES (@id, @name, @email);", _connection)) {
                         string uniqueId =  userEntryUuid ?? UniqueIdGenerator.Instance.GetBase32UniqueId();
 
                         cmd.Parameters.Add( new SQLiteParameter( "@id", uniqueId ) );
                         cmd.Parameters.Add( new SQLiteParameter( "@name", eUserName) );
+                        cmd.Parameters.Add( new SQLiteParameter( "@email", eEmail) );
                         cmd.ExecuteNonQuery();
                         id = uniqueId;
                     }
@@ -79,9 +80,9 @@ namespace SafeLib.Database {
                             // Email may be NULL in the table and becomes null.
                             string email = reader.IsDBNull(1) ? null : reader.GetString(1);
 
-                            // Entries get the password passed to this constructor for decrypting
-                            // their name.
-                            return new DbUserEntry(userId, new ApmSecureString(name, true), email, _databasePassword, _connection, this);
+                            // Entries get the decryption password, or until one is set the password
+                            // passed to this constructor, for decrypting their name.
+                            return new DbUserEntry(userId, new ApmSecureString(name, true), email, DecryptionPassword ?? _databasePassword, _connection, this);
                         }
                     }
                 }

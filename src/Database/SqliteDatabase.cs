@@ -221,12 +221,14 @@ namespace SafeLib.Database {
             // There are up to three attempts 100 ms apart, so about 200 ms of waiting before the
             // last error is wrapped together with the connection string.
             for(int i = 1; i <= 3; ++i) {
+                SQLiteConnection connection = null;
                 try {
-                    var connection = new SQLiteConnection( connectionString ) { DefaultTimeout = CONNECTION_DEFAULT_TIMEOUT };
+                    connection = new SQLiteConnection( connectionString ) { DefaultTimeout = CONNECTION_DEFAULT_TIMEOUT };
                     connection.Open();
 
                     return connection;
                 } catch(Exception e) {
+                    connection?.Dispose();
                     if(i < 3) {
                         Thread.Sleep( 100 );
                         continue;

@@ -142,8 +142,8 @@ namespace SafeLib.Helpers
         }
 
         /// <summary>
-        /// Unlike the other readers, this one catches any exception and returns its Message as the
-        /// value. That includes a missing row and a failed connection.
+        /// Same as the int-id overload, with the id bound as text. A missing row and a failed
+        /// connection throw.
         /// </summary>
         public static string QueryString(this SQLiteConnection connection, string tableName, string fieldName, string entryId)
         {
@@ -161,9 +161,9 @@ namespace SafeLib.Helpers
                     return result.ToString();
                 }
             }
-            catch (Exception exception)
+            catch (Exception)
             {
-                return exception.Message;
+                throw;
             }
         }
 
@@ -182,9 +182,7 @@ namespace SafeLib.Helpers
         }
 
         /// <summary>
-        /// This goes through the catching text-id QueryString. A missing row therefore gives back
-        /// an exception message, and Int32.Parse rejects it with FormatException rather than
-        /// ApmException.
+        /// As the int-id QueryInt, through the text-id QueryString.
         /// </summary>
         public static int QueryInt(this SQLiteConnection connection, string tableName, string fieldName, string entryId)
         {
@@ -197,7 +195,7 @@ namespace SafeLib.Helpers
         }
 
         /// <summary>
-        /// As the text-id QueryInt, with Int64.Parse. A missing row ends in FormatException.
+        /// As the text-id QueryInt, with Int64.Parse.
         /// </summary>
         public static long QueryLong(this SQLiteConnection connection, string tableName, string fieldName, string entryId)
         {

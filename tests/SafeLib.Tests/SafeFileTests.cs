@@ -131,6 +131,11 @@ namespace SafeLib.Tests
             Manager.ImportSafeBackup(copy);
             var restored = Open(Manager.GetAllSafeItems().Single(s => s.Id != safe.Id));
             Assert.Equal("pw", restored.Passwords.Single().Password.GetString());
+
+            var restoredId = restored.Id;
+            restored.GenerateNewId();
+            Assert.NotEqual(restoredId, restored.Id);
+            Assert.Equal("Home", restored.Name);
         }
     }
 }

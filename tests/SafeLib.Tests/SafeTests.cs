@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Help;
+using Log.Exceptions;
 using SafeLib.Data;
 using SafeLib.Database;
 using Xunit;
@@ -103,6 +104,56 @@ namespace SafeLib.Tests
             Assert.Equal(1, CountRows(safe, "user"));
             Assert.Equal(1, CountRows(safe, "uri"));
             reloaded.Close();
+        }
+
+        [Fact]
+        public void StoredTitleIsReadBackAndADeletedEntryHasNoFields()
+        {
+            var safe = Open(CreateSafe("Home"));
+            Add(safe, "Mail", "mail.example", "alice", "pw-mail", "work mail", "Work");
+            Add(safe, "Bank", "bank.example", "bob", "pw-bank", "savings", null);
+            var mail = safe.Passwords.Single(p => p.Title == "Mail");
+            var bank = safe.Passwords.Single(p => p.Title == "Bank");
+
+            mail.EncryptedTitle = bank.EncryptedTitle;
+            Assert.Equal("Bank", mail.Title);
+
+            bank.Delete();
+            Assert.Throws<ApmException>(() => bank.EncryptedComment);
+        }
+
+        [Fact]
+        public void EntriesLoadedWithAWrongPasswordAreReadWithTheRightOne()
+        {
+            var safe = Open(CreateSafe("Home"));
+            Add(safe, "Mail", "mail.example", "alice", "pw-mail", "work mail", "Work");
+
+            var other = Open(new Safe(safe.SafeFile), "wrong");
+            Assert.Single(other.Passwords);
+            Assert.Single(other.PasswordCategories);
+            Open(other);
+
+            var mail = other.Passwords.Single();
+            Assert.Equal(new[] { "Mail", "mail.example", "alice", "pw-mail", "Work" },
+                new[] { mail.Title, mail.Name.ToString(), mail.UserName.ToString(), mail.Password.GetString(), mail.CategoryName });
+            Assert.Equal(new[] { "Work" }, other.PasswordCategories.Select(c => c.Title));
+            other.Close();
+        }
+
+        [Fact]
+        public void SafeRowFlushedTwiceIsStoredOnceAndAUserKeepsItsEmail()
+        {
+            var safe = CreateSafe("Home");
+            using (var connection = SqliteDatabase.CreateConnection(safe.SafeFile))
+            {
+                var dbSafe = new DbSafe(connection, "Other", 0, new Password("pw"), safe);
+                dbSafe.Flush();
+                dbSafe.Flush();
+                Assert.Equal(2, CountRows(safe, "safe"));
+
+                var users = new DbUser(connection, null);
+                Assert.Equal("alice@example.org", users.GetEntry(users.AddNewUser("name", "alice@example.org")).Email);
+            }
         }
 
         [Fact]
