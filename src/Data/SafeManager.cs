@@ -305,9 +305,9 @@ namespace SafeLib.Data
 		/// Avoids overwriting a file of the same name at the target by trying name_2.aps,
 		/// name_3.aps and so on. Example: "a.aps" becomes "a_2.aps". Assumes a four-character
 		/// extension such as ".aps". After 9999 tries the last name is used even if it exists, and
-		/// CopyTo then fails.
+		/// CopyTo then fails. Returns whether the move succeeded.
 		/// </summary>
-		private void MoveToNewLocation(FileInfo sourceFile, string newLocation)
+		private bool MoveToNewLocation(FileInfo sourceFile, string newLocation)
 		{
 			string sourceFileName = sourceFile.Name;
 			var sourceFileNameWithoutExtension = sourceFileName.Substring(0, sourceFileName.Length - 4);
@@ -318,7 +318,7 @@ namespace SafeLib.Data
 				templateName = Path.Combine(newLocation, sourceFileNameWithoutExtension + "_" + (number++) + ".aps");
 			}
 
-			MoveFile(sourceFile, new FileInfo(templateName));
+			return MoveFile(sourceFile, new FileInfo(templateName));
 		}
 
 		/// <summary>
@@ -341,7 +341,7 @@ namespace SafeLib.Data
 			}
 			catch (Exception e)
 			{
-				Logger.ErrorHandler.LogException(e);
+				Logger.ErrorHandler?.LogException(e);
 				return false;
 			}
 		}
@@ -434,7 +434,8 @@ namespace SafeLib.Data
 			if (fileInfo.Directory != null)
 			{
 				var directoryOfExternalSafe = new Uri(fileInfo.Directory.FullName);
-				var defaultDirectory = new Uri(_defaultSafePath);
+				// Taken from a file in the default folder, so a trailing separator makes no difference.
+				var defaultDirectory = new Uri(new FileInfo(Path.Combine(_defaultSafePath, fileInfo.Name)).Directory.FullName);
 
 				if (directoryOfExternalSafe.Equals(defaultDirectory))
 				{
@@ -446,8 +447,10 @@ namespace SafeLib.Data
 					bool doMove = AskForImportedMovingFile(translator);
 					if (doMove)
 					{
-						MoveToNewLocation(new FileInfo(fileName), _defaultSafePath);
-						MessageBoxHelper.ShowImprotingSuccessful(translator);
+						if (MoveToNewLocation(new FileInfo(fileName), _defaultSafePath))
+						{
+							MessageBoxHelper.ShowImprotingSuccessful(translator);
+						}
 						return;
 					}
 				}
@@ -488,10 +491,11 @@ namespace SafeLib.Data
 			{
 				throw new FileNotFoundException(safePath);
 			}
-			// Opens a separate Safe on the file to rewrite its id. It does not change the loaded
-			// list.
+			// Opens a separate Safe on the file to rewrite its id, and disposes it again. It does
+			// not change the loaded list.
 			Safe safe = new Safe(new Uri(safePath));
 			safe.GenerateNewId();
+			safe.Dispose();
 		}
 
 		public bool IsExistingSafeWithSameId(string safePath)
@@ -502,6 +506,7 @@ namespace SafeLib.Data
 			}
 			Safe safe = new Safe(new Uri(safePath));
 			string id = safe.Id;
+			safe.Dispose();
 
 			// Reloads before comparing so the check also covers files added since the last scan.
 			ReloadAllSafes();
@@ -516,6 +521,7 @@ namespace SafeLib.Data
 			}
 			Safe safe = new Safe(new Uri(safePath));
 			string id = safe.Id;
+			safe.Dispose();
 
 			Safe oldSafe = _safes.Find(e => e.Id == id);
 			if (oldSafe == null)
