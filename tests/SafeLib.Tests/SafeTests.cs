@@ -149,7 +149,7 @@ namespace SafeLib.Tests
                 var dbSafe = new DbSafe(connection, "Other", 0, new Password("pw"), safe);
                 dbSafe.Flush();
                 dbSafe.Flush();
-                Assert.Equal(2, CountRows(safe, "safe"));
+                Assert.Equal(2, CountRows(safe, "safe")); // the file's own row and the one added
 
                 var users = new DbUser(connection, null);
                 Assert.Equal("alice@example.org", users.GetEntry(users.AddNewUser("name", "alice@example.org")).Email);
