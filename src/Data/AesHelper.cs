@@ -37,14 +37,14 @@ namespace SafeLib.Data
             // This password will be generated from the specified passphrase and 
             // salt value. The password will be created using the specified hash 
             // algorithm. Password creation can be done in several iterations.
-            var password1 = new PasswordDeriveBytes(password,
+            var derivedPassword = new PasswordDeriveBytes(password,
                 saltValueBytes,
                 hashAlgorithm,
                 passwordIterations);
 
             // Use the password to generate pseudo-random bytes for the encryption
             // key. Specify the size of the key in bytes (instead of bits).
-            byte[] keyBytes = password1.GetBytes(keySize / 8);
+            byte[] keyBytes = derivedPassword.GetBytes(keySize / 8);
             var symmetricKey = new RijndaelManaged();
             symmetricKey.Mode = CipherMode.CBC;
             byte[] cipherTextBytes = null;
@@ -129,11 +129,11 @@ namespace SafeLib.Data
             // passphrase and salt value. The password will be created using
             // the specified hash algorithm. Password creation can be done in
             // several iterations.
-            var password1 = new PasswordDeriveBytes(password, saltValueBytes, hashAlgorithm, passwordIterations);
+            var derivedPassword = new PasswordDeriveBytes(password, saltValueBytes, hashAlgorithm, passwordIterations);
 
             // Use the password to generate pseudo-random bytes for the encryption
             // key. Specify the size of the key in bytes (instead of bits).
-            byte[] keyBytes = password1.GetBytes(keySize / 8);
+            byte[] keyBytes = derivedPassword.GetBytes(keySize / 8);
 
             // Create uninitialized Rijndael encryption object.
             var symmetricKey = new RijndaelManaged();
@@ -203,11 +203,11 @@ namespace SafeLib.Data
             // passphrase and salt value. The password will be created using
             // the specified hash algorithm. Password creation can be done in
             // several iterations.
-            var password1 = new PasswordDeriveBytes(password, saltValueBytes, hashAlgorithm, passwordIterations);
+            var derivedPassword = new PasswordDeriveBytes(password, saltValueBytes, hashAlgorithm, passwordIterations);
 
             // Use the password to generate pseudo-random bytes for the encryption
             // key. Specify the size of the key in bytes (instead of bits).
-            byte[] keyBytes = password1.GetBytes(keySize / 8);
+            byte[] keyBytes = derivedPassword.GetBytes(keySize / 8);
 
             // Create uninitialized Rijndael encryption object.
             var symmetricKey = new RijndaelManaged();
@@ -286,11 +286,11 @@ namespace SafeLib.Data
             // passphrase and salt value. The password will be created using
             // the specified hash algorithm. Password creation can be done in
             // several iterations.
-            var password1 = new PasswordDeriveBytes(password, saltValueBytes, hashAlgorithm, passwordIterations);
+            var derivedPassword = new PasswordDeriveBytes(password, saltValueBytes, hashAlgorithm, passwordIterations);
 
             // Use the password to generate pseudo-random bytes for the encryption
             // key. Specify the size of the key in bytes (instead of bits).
-            byte[] keyBytes = password1.GetBytes(keySize / 8);
+            byte[] keyBytes = derivedPassword.GetBytes(keySize / 8);
 
             // Create uninitialized Rijndael encryption object.
             var symmetricKey = new RijndaelManaged();

@@ -265,10 +265,10 @@ namespace SafeLib.Data
 		/// <param name="path">path to the safe file</param>
 		private static void CreateDoDeleteFile(string path)
 		{
-			string doDeleteFilePostfix = path + DO_DELETE_POSTFIX;
-			if (!File.Exists(doDeleteFilePostfix))
+			string doDeleteFilePath = path + DO_DELETE_POSTFIX;
+			if (!File.Exists(doDeleteFilePath))
 			{
-				File.Create(doDeleteFilePostfix).Dispose();
+				File.Create(doDeleteFilePath).Dispose();
 			}
 		}
 

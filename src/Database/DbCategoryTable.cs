@@ -91,7 +91,7 @@ namespace SafeLib.Database
         /// because NOT IN against a set containing NULL matches nothing, which would delete no rows
         /// at all.
         /// </summary>
-        public void CleanUnusedUris()
+        public void CleanUnusedCategories()
         {
             _connection.EnsureConnected();
 

@@ -44,7 +44,7 @@ namespace SafeLib.Database
         /// </summary>
         public SyncStatus GetSyncStatus()
         {
-            lock (SyncLock2)
+            lock (SyncStatusLock)
             {
                 // Removable rows are purged first so they cannot affect the summary.
                 var statusList = GetStatusList();
@@ -130,16 +130,16 @@ namespace SafeLib.Database
 
         public void SetPasswordSyncStatusToDeleted(string passwordUuid)
         {
-            var dbSyncTableEntryBase = GetEntryWithUuid(passwordUuid);
-            if (dbSyncTableEntryBase == null) return;
+            var syncTableEntry = GetEntryWithUuid(passwordUuid);
+            if (syncTableEntry == null) return;
             // Marks the row removable; it disappears on the next Cleanup or status summary.
-            dbSyncTableEntryBase.Status = new SyncStatus(SyncStatusEnum.REMOVE_FROM_SYNC_TABLE);
+            syncTableEntry.Status = new SyncStatus(SyncStatusEnum.REMOVE_FROM_SYNC_TABLE);
         }
 
         public void SetSyncId(string uuid, long value)
         {
-            var dbSyncTableEntryBase = GetEntryWithUuid(uuid);
-            dbSyncTableEntryBase.SyncStamp = value;
+            var syncTableEntry = GetEntryWithUuid(uuid);
+            syncTableEntry.SyncStamp = value;
         }
 
         /// <summary>
@@ -149,8 +149,8 @@ namespace SafeLib.Database
         public void RenewSyncTableTimeStampForPwDataEntry(string id)
         {
             ErrorHandler.LogErrorMessage("No syncid for the pwdata entry '" + id + " found. Creating a new timestamp.");
-            var evilEntry = GetNewEntry(id, NistDateTimeHelper.Now.Ticks, new SyncStatus(SyncStatusEnum.NEW), Connection);
-            evilEntry.Flush();
+            var newEntry = GetNewEntry(id, NistDateTimeHelper.Now.Ticks, new SyncStatus(SyncStatusEnum.NEW), Connection);
+            newEntry.Flush();
         }
     }
 }

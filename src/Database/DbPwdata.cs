@@ -190,51 +190,51 @@ namespace SafeLib.Database
         {
             // The user row is looked up by uuid first; only a NO_DATA error creates a new user,
             // and any other error is passed on to the caller.
-            string user_id;
+            string userId;
             try
             {
                 var userEntry = UsersTable.GetEntry(userEntryUuid);
-                user_id = userEntry.Id;
+                userId = userEntry.Id;
             }
             catch (ApmException ex)
             {
                 if (ex.ErrorType == ApmErrorType.NO_DATA)
-                    user_id = UsersTable.AddNewUser(eUserName, null, userEntryUuid);
+                    userId = UsersTable.AddNewUser(eUserName, null, userEntryUuid);
                 else
                     throw;
             }
 
             // A uri row is always added for the name, reusing the given uuid when there is one.
             var uriTableEntry = DbUrisTable.AddUri(new ApmSecureString(eName, true), uriEntryUuid);
-            var uri_id = uriTableEntry.Id;
+            var uriId = uriTableEntry.Id;
 
-            string category_id = null;
+            string categoryId = null;
             if (eCategoryName != null)
             {
                 var categoryTableEntry = DbCategoriesTable.AddCategory(eCategoryName, categoryUuid);
-                category_id = categoryTableEntry.Id;
+                categoryId = categoryTableEntry.Id;
             }
 
             _connection.EnsureConnected();
 
             // Imported entries keep their own id; new entries get a fresh base32 unique id.
             var id = passwordEntryUuid ?? UniqueIdGenerator.Instance.GetBase32UniqueId();
-            using (var tr = _connection.BeginTransaction())
+            using (var transaction = _connection.BeginTransaction())
             {
                 var insertQuery = "INSERT INTO pwdata (id, uriid, password, title, comment, userid, safe, categoryid) VALUES (@id, @uriid, @password, @title, @comment, @userid, @safeid, @categoryid);";
                 using (var insertCommand = new SQLiteCommand(insertQuery, _connection))
                 {
                     insertCommand.Parameters.Add(new SQLiteParameter("@id", id));
-                    insertCommand.Parameters.Add(new SQLiteParameter("@uriid", uri_id));
+                    insertCommand.Parameters.Add(new SQLiteParameter("@uriid", uriId));
                     insertCommand.Parameters.Add(new SQLiteParameter("@password", ePassword));
                     insertCommand.Parameters.Add(new SQLiteParameter("@title", eTitle));
                     insertCommand.Parameters.Add(new SQLiteParameter("@comment", eComment));
-                    insertCommand.Parameters.Add(new SQLiteParameter("@userid", user_id));
+                    insertCommand.Parameters.Add(new SQLiteParameter("@userid", userId));
                     insertCommand.Parameters.Add(new SQLiteParameter("@safeid", _safeId));
                     // An empty category id is stored as NULL rather than an empty string, so
                     // category lookups on this entry return null.
-                    insertCommand.Parameters.Add(!string.IsNullOrEmpty(category_id) ?
-                        new SQLiteParameter("@categoryid", category_id) : new SQLiteParameter("@categoryid", null));
+                    insertCommand.Parameters.Add(!string.IsNullOrEmpty(categoryId) ?
+                        new SQLiteParameter("@categoryid", categoryId) : new SQLiteParameter("@categoryid", null));
 
                     insertCommand.ExecuteNonQuery();
                 }
@@ -243,14 +243,14 @@ namespace SafeLib.Database
                 // the exception is thrown again, so no sync-table row is added for the id.
                 try
                 {
-                    SqLiteConnectionExtension.Commit(tr);
+                    SqLiteConnectionExtension.Commit(transaction);
 
                 }
                 catch (SQLiteException ex)
                 {
                     ErrorHandler.LogException(ex);
                     ErrorHandler.LogErrorMessage("Error on 'INSERT INTO pwdata'. Rollback.");
-                    tr.Rollback();
+                    transaction.Rollback();
                     throw;
                 }
             }
@@ -277,7 +277,7 @@ namespace SafeLib.Database
 
                 DbUrisTable.CleanUnusedUris();
 
-                DbCategoriesTable.CleanUnusedUris();
+                DbCategoriesTable.CleanUnusedCategories();
 
                 Safe.InvokeSafeDataUpdated(new SafeDataUpdatedEventArgs(SafeDataEventType.CLOUD_STATUS_UPDATED, Safe));
             }

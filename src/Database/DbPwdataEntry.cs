@@ -29,7 +29,7 @@ namespace SafeLib.Database
         private readonly DbPwdata _dbPwdata;
 
         // making this easy
-        private readonly DbUriTable _dbDbUris;
+        private readonly DbUriTable _dbUris;
         private DbUriTableEntry _dbUriTableEntry;
 
         // making this easy
@@ -46,14 +46,14 @@ namespace SafeLib.Database
         /// <param name="id">Password entry id</param>
         /// <param name="safePassword">Safe password (masterpasword)</param>
         /// <param name="connection">SQLite connection object</param>
-        public DbPwdataEntry(string id, Password safePassword, SQLiteConnection connection, DbUser dbUser, DbPwdata dbPwdata, DbUriTable dbDbUris, DbCategoryTable dbCategoryTable, Safe safe)
+        public DbPwdataEntry(string id, Password safePassword, SQLiteConnection connection, DbUser dbUser, DbPwdata dbPwdata, DbUriTable dbUris, DbCategoryTable dbCategoryTable, Safe safe)
         {
             _id = id;
             _safePassword = safePassword;
             _connection = connection;
             _dbUser = dbUser;
             _dbPwdata = dbPwdata;
-            _dbDbUris = dbDbUris;
+            _dbUris = dbUris;
             _dbCategoryTable = dbCategoryTable;
             Safe = safe;
         }
@@ -353,7 +353,7 @@ namespace SafeLib.Database
                 else
                     UpdateCategoryName(value, true);
 
-                _dbCategoryTable.CleanUnusedUris();
+                _dbCategoryTable.CleanUnusedCategories();
                 InvokeObjectUpdated(new EventArgs());
             }
         }
@@ -392,8 +392,8 @@ namespace SafeLib.Database
 
         private DbUriTableEntry QueryUriTableEntry()
         {
-            var entry_id = _connection.QueryString("pwdata", "uriid", _id);
-            return _dbDbUris.GetEntry(entry_id);
+            var entryId = _connection.QueryString("pwdata", "uriid", _id);
+            return _dbUris.GetEntry(entryId);
         }
 
         private string QueryCategoryName()
@@ -497,7 +497,7 @@ namespace SafeLib.Database
 
         private DbUriTableEntry CreateUriTableEntry(ApmSecureString value, String uriEntryUuid = null)
         {
-            DbUriTableEntry createdUri = _dbDbUris.AddUri(value, uriEntryUuid);
+            DbUriTableEntry createdUri = _dbUris.AddUri(value, uriEntryUuid);
             _dbPwdata.SyncTable.Update(_id, Safe);
             return createdUri;
         }

@@ -170,7 +170,7 @@ namespace SafeLib.Database {
 
         public bool IsDirty {
             get {
-                return QuereyIsDirty();
+                return QueryIsDirty();
             }
             set {
                 UpdateIsDirty(value);
@@ -179,7 +179,7 @@ namespace SafeLib.Database {
 
         #endregion
 
-        #region Construnctor
+        #region Constructor
 
         /// <summary>
         /// Initializes a new instance of the <see cref="DbSafe"/> class.
@@ -307,8 +307,8 @@ namespace SafeLib.Database {
 
             string query = isNew ? "INSERT INTO safe (id, name, password, avatarid) VALUES(@id, @name, @password, @avatarid);" : "UPDATE safe SET name=@name, password=@password, avatarid=@avatarid WHERE id=@id;";
 
-            using( var connect = _connection.BeginTransaction() ) {
-                using( var cmd = new SQLiteCommand(query, _connection, connect) ) {
+            using( var transaction = _connection.BeginTransaction() ) {
+                using( var cmd = new SQLiteCommand(query, _connection, transaction) ) {
                     object userId = null;
 
                     if( _user != null && !string.IsNullOrEmpty( _user.Id ) ) {
@@ -339,7 +339,7 @@ namespace SafeLib.Database {
                     cmd.ExecuteNonQuery();
                 }
 
-                SqLiteConnectionExtension.Commit( connect );
+                SqLiteConnectionExtension.Commit( transaction );
             }
             if( isNew ) {
                 DbSafeSyncTable.Instance.AddNewEntry( _id, Safe, syncId );
@@ -365,7 +365,7 @@ namespace SafeLib.Database {
             _id = _connection.UpdateValue( "safe", "id", value, Id );
         }
 
-        private bool QuereyIsDirty() {
+        private bool QueryIsDirty() {
             var retVal = _connection.QueryInt( "safe", "isdirty", Id );
 
             // Only a stored 1 counts as dirty; 0, NULL or any other number reads as clean.

@@ -53,7 +53,7 @@ namespace SafeLib.Database
         }
 
         protected static readonly object SyncLock = new object();
-        protected static readonly object SyncLock2 = new object();
+        protected static readonly object SyncStatusLock = new object();
 
         /// <summary>
         /// Creates the database schema
@@ -93,22 +93,22 @@ namespace SafeLib.Database
         protected DbSyncTableEntryBase GetEntryWithUuid(string uuid)
         {
             // Throws instead of returning null, so the null checks in callers never take effect.
-            DbSyncTableEntryBase dbPasswordSyncTableEntry = GetNewEntry(uuid, Connection);
-            if (dbPasswordSyncTableEntry.Exists) return dbPasswordSyncTableEntry;
+            DbSyncTableEntryBase syncTableEntry = GetNewEntry(uuid, Connection);
+            if (syncTableEntry.Exists) return syncTableEntry;
             throw new ApmException("No Safe Sync Table entry found.", ApmErrorType.DatabaseException);
         }
 
-        public void Update(string safeUuid, Safe safe)
+        public void Update(string uuid, Safe safe)
         {
-            var dbSafeTableEntry = GetEntryWithUuid(safeUuid);
-            dbSafeTableEntry.Update();
+            var syncTableEntry = GetEntryWithUuid(uuid);
+            syncTableEntry.Update();
 
             safe.InvokeSafeDataUpdated(new SafeDataUpdatedEventArgs(SafeDataEventType.CLOUD_STATUS_UPDATED, safe));
         }
 
-        public void Delete(string safeUuid, Safe safe)
+        public void Delete(string uuid, Safe safe)
         {
-            var syncTableEntry = GetEntryWithUuid(safeUuid);
+            var syncTableEntry = GetEntryWithUuid(uuid);
             if (syncTableEntry == null) return;
             // Listeners are notified once the row is marked deleted.
             syncTableEntry.Delete();
@@ -117,14 +117,14 @@ namespace SafeLib.Database
 
         public SyncStatus GetSyncStatus(string uuid)
         {
-            var dbPasswordSyncTableEntry = GetEntryWithUuid(uuid);
-            return new SyncStatus(dbPasswordSyncTableEntry.Status);
+            var syncTableEntry = GetEntryWithUuid(uuid);
+            return new SyncStatus(syncTableEntry.Status);
         }
 
         public void SetSyncStatus(string uuid, SyncStatus value)
         {
-            var dbPasswordSyncTableEntry = GetEntryWithUuid(uuid);
-            dbPasswordSyncTableEntry.Status = value;
+            var syncTableEntry = GetEntryWithUuid(uuid);
+            syncTableEntry.Status = value;
 
             // Setting any status also purges every row already marked for removal, including this
             // one if it was just given that code.
@@ -146,8 +146,8 @@ namespace SafeLib.Database
 
         public long GetSyncId(string uuid)
         {
-            var dbPasswordSyncTableEntry = GetEntryWithUuid(uuid);
-            return dbPasswordSyncTableEntry.SyncStamp;
+            var syncTableEntry = GetEntryWithUuid(uuid);
+            return syncTableEntry.SyncStamp;
         }
     }
 }

@@ -63,7 +63,7 @@ namespace SafeLib.Database
                 if(_exists) return true;
                 try
                 {
-                    _id = QueryIdBySafeId(_entryUuid);
+                    _id = QueryIdByEntryUuid(_entryUuid);
                     _exists = !string.IsNullOrEmpty(_id);
                     return _exists;
                 }
@@ -83,10 +83,10 @@ namespace SafeLib.Database
 
         protected string Id
         {
-            get { return _id ?? (_id = QueryIdBySafeId(_entryUuid)); }
+            get { return _id ?? (_id = QueryIdByEntryUuid(_entryUuid)); }
         }
 
-        protected string QueryIdBySafeId(string safeUuid)
+        protected string QueryIdByEntryUuid(string entryUuid)
         {
             Connection.EnsureConnected();
             // LIKE makes the match case-insensitive for ASCII and treats % and _ in the uuid as
@@ -95,7 +95,7 @@ namespace SafeLib.Database
 
             using (var cmd = new SQLiteCommand(queryCmd, Connection))
             {
-                cmd.Parameters.Add(new SQLiteParameter("@uuid", safeUuid));
+                cmd.Parameters.Add(new SQLiteParameter("@uuid", entryUuid));
                 var result = cmd.ExecuteScalar();
                 if (result == null) throw new ApmException("Can't find id: '" + queryCmd + "'", ApmErrorType.DatabaseException);
                 return result.ToString();

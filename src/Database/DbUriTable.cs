@@ -50,11 +50,11 @@ namespace SafeLib.Database {
         public void CleanUnusedUris() {
             _connection.EnsureConnected();
 
-            using (var connect = _connection.BeginTransaction()) {
+            using (var transaction = _connection.BeginTransaction()) {
                 // This deletes every URI whose id is not referenced by any pwdata row.
                 using (var cmd = new SQLiteCommand("DELETE FROM uri WHERE id NOT IN (SELECT uriid FROM pwdata);", _connection))
                     cmd.ExecuteNonQuery();
-                SqLiteConnectionExtension.Commit( connect );
+                SqLiteConnectionExtension.Commit( transaction );
             }
 
             // SQLite cannot run VACUUM inside a transaction, so it comes after the commit. It

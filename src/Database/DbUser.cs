@@ -42,7 +42,7 @@ namespace SafeLib.Database {
                 _connection.EnsureConnected();
 
                 string id = null;
-                using(var connect = _connection.BeginTransaction()) {
+                using(var transaction = _connection.BeginTransaction()) {
                     using(var cmd = new SQLiteCommand( "INSERT INTO user (id, name, email) VALUES (@id, @name, @email);", _connection)) {
                         string uniqueId =  userEntryUuid ?? UniqueIdGenerator.Instance.GetBase32UniqueId();
 
@@ -53,7 +53,7 @@ namespace SafeLib.Database {
                         id = uniqueId;
                     }
 
-                    SqLiteConnectionExtension.Commit( connect );
+                    SqLiteConnectionExtension.Commit( transaction );
                 }
 
                 return id;

@@ -27,8 +27,8 @@ namespace SafeLib.Database
 
             return _sk.GetAllEntries(CATEGORY)
                 .Select(settingEntry => settingEntry.Value)
-                .Where(vaue => !string.IsNullOrEmpty(vaue) && File.Exists(vaue))
-                .Select(vaue => new Uri(vaue))
+                .Where(value => !string.IsNullOrEmpty(value) && File.Exists(value))
+                .Select(value => new Uri(value))
                 .ToList();
         }
 

@@ -20,7 +20,7 @@ namespace SafeLib.SecurityCheck
             CheckEnteredTwice(passwordA, passwordB, list);
             CheckLettersCount(passwordA, list);
             CheckPasswordsEqual(passwordA, passwordB, list);
-            CheckVirtualKeyboad(usingVirtualKeyboard, list);
+            CheckVirtualKeyboard(usingVirtualKeyboard, list);
             CheckForNumbersOrSpecialChars(passwordA, list);
             CheckForUpperAndLowerCaseLetters(passwordA, list);
             return list;
@@ -95,7 +95,7 @@ namespace SafeLib.SecurityCheck
             list.Add(new PasswordSecurityHint(SecurityHintLevel.HINT, SecurityHint.USE_NUBERS_OR_SPECIAL_CHARS));
         }
 
-        private static void CheckVirtualKeyboad(bool usingVirtualKeyboard, IList<PasswordSecurityHint> list)
+        private static void CheckVirtualKeyboard(bool usingVirtualKeyboard, IList<PasswordSecurityHint> list)
         {
             if (usingVirtualKeyboard)
             {
