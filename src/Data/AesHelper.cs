@@ -69,8 +69,7 @@ namespace SafeLib.Data
                     // Clear array
                     plainTextBytes.ClearArray();
                     plainTextListBytes.ClearArray();
-                    var cipherText = Convert.ToBase64String(cipherTextBytes);
-                    return cipherText;
+                    return Convert.ToBase64String(cipherTextBytes);
                 }
             }
         }
@@ -158,15 +157,7 @@ namespace SafeLib.Data
                         var cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
                     {
                         // Start decrypting.
-                        try
-                        {
-                            byteCount =
-                                cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
-                        }
-                        catch (Exception)
-                        {
-                            throw;
-                        }
+                        byteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
 
                         memoryStream.Close();
                         cryptoStream.Close();
@@ -410,7 +401,7 @@ namespace SafeLib.Data
         public static string GetHashString(string plainText)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(plainText);
-            // step 1, calculate SHA1 hash from input
+            // calculate SHA1 hash from input
             var sha1 = new SHA1CryptoServiceProvider();
             byte[] hash = sha1.ComputeHash(bytes);
 

@@ -87,8 +87,7 @@ namespace SafeLib.Data
                 foreach (var c in charArray)
                     masterPassword.Add(c);
                 SecureTextBoxHelper.ClearArray(charArray);
-                var text = masterPassword.Decrypt(ref cipherText);
-                return text;
+                return masterPassword.Decrypt(ref cipherText);
             }
         }
 
@@ -102,8 +101,7 @@ namespace SafeLib.Data
                 foreach (var c in charArray)
                     masterPassword.Add(c);
                 SecureTextBoxHelper.ClearArray(charArray);
-                var text = masterPassword.Decrypt(ref cipherText);
-                return text;
+                return masterPassword.Decrypt(ref cipherText);
             }
         }
 
@@ -121,8 +119,7 @@ namespace SafeLib.Data
                 foreach (var c in charArray)
                     masterPassword.Add(c);
                 SecureTextBoxHelper.ClearArray(charArray);
-                var text = masterPassword.DecryptToSecureString(cipherText);
-                return text;
+                return masterPassword.DecryptToSecureString(cipherText);
             }
         }
 

@@ -115,15 +115,13 @@ namespace SafeLib.Data
                 foreach (var c in charArray)
                     masterPassword.Add(c);
                 SecureTextBoxHelper.ClearArray(charArray);
-                var hash = masterPassword.GetHashValue();
-                return hash;
+                return masterPassword.GetHashValue();
             }
         }
 
         public Char[] GetCharArray()
         {
-            var charArray = SecureTextBoxHelper.GetCharArrayOfSecureString(_str);
-            return charArray;
+            return SecureTextBoxHelper.GetCharArrayOfSecureString(_str);
         }
 
         public string Encrypt(MasterPassword masterPassword)

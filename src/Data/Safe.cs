@@ -223,7 +223,7 @@ namespace SafeLib.Data
         private Password GetGeneralPassphrase()
         {
             var password = new Password(this);
-            var s = new System.Security.SecureString();
+            var s = new SecureString();
             foreach (var c in "011010100100100101100101101011101010101010101010101010101010101010101")
                 s.AppendChar(c);
             
@@ -234,7 +234,7 @@ namespace SafeLib.Data
         public void AddPassword(string title, ApmSecureString name, ApmSecureString userName, Password password, string comment, string categoryName)
         {
             if (userName == null)
-                userName = new ApmSecureString((IEnumerable<char>)"", true);
+                userName = new ApmSecureString("", true);
             _database.AddPassword(title, name, userName, password, comment, categoryName);
             InvokeSafeDataUpdated(new SafeDataUpdatedEventArgs(SafeDataEventType.PASSWORD_LIST_UPDATED, this));
             IsDirty = true;

@@ -150,8 +150,7 @@ namespace SafeLib.Database
         private string UpdateTitle(string value)
         {
             string encryptedValue = MasterPassword.Encrypt(value, _safePassword);
-            var eTitle = _connection.UpdateValue("pwcategory", "title", encryptedValue, Id);
-            return eTitle;
+            return _connection.UpdateValue("pwcategory", "title", encryptedValue, Id);
         }
 
         /// <summary>
@@ -189,8 +188,7 @@ namespace SafeLib.Database
             get
             {
                 // Returns the stored ciphertext without decrypting, unlike Title.
-                var eTitle = _eCategory ?? (_eCategory = QueryTitle());
-                return eTitle;
+                return _eCategory ?? (_eCategory = QueryTitle());
             }
         }
 

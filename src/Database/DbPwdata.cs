@@ -289,7 +289,7 @@ namespace SafeLib.Database
         /// Gets all password uuids which are marked to be deleted in the next sync.
         /// </summary>
         /// <returns></returns>
-        public System.Collections.Generic.IEnumerable<string> GetPasswordEntriesWithDeleteSyncState()
+        public IEnumerable<string> GetPasswordEntriesWithDeleteSyncState()
         {
             return SyncTable.GetPasswordEntriesWithDeleteSyncState();
         }

@@ -136,8 +136,7 @@ namespace SafeLib.Database
             get
             {
                 // Do no cache this value
-                string epw = _connection.QueryString("pwdata", "password", _id);
-                return epw;
+                return _connection.QueryString("pwdata", "password", _id);
             }
             set
             {
@@ -170,11 +169,7 @@ namespace SafeLib.Database
         /// </summary>
         public string EncryptedUserName
         {
-            get
-            {
-                var user = QueryUser();
-                return user.EncrypedName;
-            }
+            get { return QueryUser().EncrypedName; }
         }
 
         /// <summary>
@@ -361,33 +356,28 @@ namespace SafeLib.Database
         private string QueryUserId()
         {
             // Do not cache this value, as we may need a more current value.
-            var value = _connection.QueryString("pwdata", "userid", _id);
-            return value;
+            return _connection.QueryString("pwdata", "userid", _id);
         }
 
         private ApmSecureString QueryUserName()
         {
-            var userName = QueryUser();
-            return userName.Name;
+            return QueryUser().Name;
         }
 
         private DbUserEntry QueryUser()
         {
             _connection.EnsureConnected();
-            var entry = _dbUser.GetEntry(UserId);
-            return entry;
+            return _dbUser.GetEntry(UserId);
         }
 
         private string QueryTitle()
         {
-            var value = _connection.QueryString("pwdata", "title", _id);
-            return value;
+            return _connection.QueryString("pwdata", "title", _id);
         }
 
         private string QueryComment()
         {
-            var value = _connection.QueryString("pwdata", "comment", _id);
-            return value;
+            return _connection.QueryString("pwdata", "comment", _id);
         }
 
         private DbUriTableEntry QueryUriTableEntry()

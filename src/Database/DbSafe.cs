@@ -285,8 +285,7 @@ namespace SafeLib.Database {
                     throw new ApmException( "Can't find password in db", ApmErrorType.UNEXPECTED );
                 }
 
-                var hash = result.ToString();
-                return hash;
+                return result.ToString();
             }
         }
 

@@ -79,11 +79,7 @@ namespace SafeLib.Database
 
         public string EncryptedAddress
         {
-            get
-            {
-                string eaddress = _eAddress ?? (_eAddress = QueryAddress());
-                return eaddress;
-            }
+            get { return _eAddress ?? (_eAddress = QueryAddress()); }
         }
 
         #region (Password) Private Members
@@ -104,7 +100,7 @@ namespace SafeLib.Database
 
         private string QueryAddress()
         {
-            return SqLiteConnectionExtension.QueryString(_connection, @"uri", @"address", Id);
+            return _connection.QueryString("uri", "address", Id);
         }
 
         /// <summary>
@@ -112,44 +108,39 @@ namespace SafeLib.Database
         /// </summary>
         private string QueryId()
         {
-            SqLiteConnectionExtension.EnsureConnected(_connection);
+            _connection.EnsureConnected();
 
-            var sqlSelect = $@"SELECT id FROM uri WHERE address=@address;";
-            var cmd = new SQLiteCommand(sqlSelect, _connection);
-            try
+            var sqlSelect = "SELECT id FROM uri WHERE address=@address;";
+            using (var cmd = new SQLiteCommand(sqlSelect, _connection))
             {
-                cmd.Parameters.Add(new SQLiteParameter(@"@address", _eAddress));
+                cmd.Parameters.Add(new SQLiteParameter("@address", _eAddress));
                 object result = cmd.ExecuteScalar();
 
                 if (result == null)
                 {
-                    throw new ApmException($@"Can't find id: '{sqlSelect}'", ApmErrorType.SQL);
+                    throw new ApmException($"Can't find id: '{sqlSelect}'", ApmErrorType.SQL);
                 }
                 return result.ToString();
-            }
-            finally
-            {
-                cmd.Dispose();
             }
         }
 
         internal string UpdateAddress(ApmSecureString value, bool encrypt = true)
         {
             string cypherText = encrypt ? MasterPassword.Encrypt(value, _safePassword) : value.ToString();
-            return SqLiteConnectionExtension.UpdateValue(_connection, @"uri", @"address", cypherText, Id);
+            return _connection.UpdateValue("uri", "address", cypherText, Id);
         }
 
         internal void Flush(string uriEntryUuid = null)
         {
             using (var transaction = _connection.BeginTransaction())
             {
-                using (var cmd = new SQLiteCommand($@"INSERT INTO uri (id, type, address, iconid) VALUES (@id, @uritype, @address, @iconid);", _connection))
+                using (var cmd = new SQLiteCommand("INSERT INTO uri (id, type, address, iconid) VALUES (@id, @uritype, @address, @iconid);", _connection))
                 {
                     string id = uriEntryUuid ?? UniqueIdGenerator.Instance.GetBase32UniqueId();
-                    cmd.Parameters.Add(new SQLiteParameter(@"@id", id));
-                    cmd.Parameters.Add(new SQLiteParameter(@"@uritype", UriType.UNDEFINED));
-                    cmd.Parameters.Add(new SQLiteParameter(@"@address", _eAddress));
-                    cmd.Parameters.Add(new SQLiteParameter(@"@iconid", null));
+                    cmd.Parameters.Add(new SQLiteParameter("@id", id));
+                    cmd.Parameters.Add(new SQLiteParameter("@uritype", UriType.UNDEFINED));
+                    cmd.Parameters.Add(new SQLiteParameter("@address", _eAddress));
+                    cmd.Parameters.Add(new SQLiteParameter("@iconid", null));
                     cmd.ExecuteNonQuery();
                 }
                 try
@@ -174,7 +165,7 @@ namespace SafeLib.Database
             {
                 return;
             }
-            SqLiteConnectionExtension.DeleteEntry(_connection, @"uri", Id);
+            _connection.DeleteEntry("uri", Id);
         }
         #endregion
     }

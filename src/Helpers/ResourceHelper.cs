@@ -10,22 +10,14 @@ namespace SafeLib.Helpers
     {
         internal static string ReadResource(string reference)
         {
-            var assem = Assembly.GetExecutingAssembly();
             // Returns null if no resource has this name, and the StreamReader then throws
             // ArgumentNullException.
-            Stream resStream = assem.GetManifestResourceStream(reference);
-
-            string result = "";
+            Stream resStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(reference);
 
             using (TextReader tr = new StreamReader(resStream))
             {
-                result = tr.ReadToEnd();
-
-                // close the stream
-                tr.Close();
+                return tr.ReadToEnd();
             }
-
-            return result;
         }
     }
 }

@@ -147,23 +147,16 @@ namespace SafeLib.Helpers
         /// </summary>
         public static string QueryString(this SQLiteConnection connection, string tableName, string fieldName, string entryId)
         {
-            try
+            connection.EnsureConnected();
+            string commandText = string.Concat("SELECT ", fieldName, " FROM ", tableName, " WHERE id=@id");
+            using (SQLiteCommand command = new SQLiteCommand(commandText, connection))
             {
-                connection.EnsureConnected();
-                string commandText = string.Concat("SELECT ", fieldName, " FROM ", tableName, " WHERE id=@id");
-                using (SQLiteCommand command = new SQLiteCommand(commandText, connection))
-                {
-                    command.Parameters.Add(new SQLiteParameter("@id", entryId));
-                    object result = command.ExecuteScalar();
-                    if (result == null)
-                        throw new ApmException("Can't find id: '" + commandText + "'", ApmErrorType.UNDEFINED);
+                command.Parameters.Add(new SQLiteParameter("@id", entryId));
+                object result = command.ExecuteScalar();
+                if (result == null)
+                    throw new ApmException("Can't find id: '" + commandText + "'", ApmErrorType.UNDEFINED);
 
-                    return result.ToString();
-                }
-            }
-            catch (Exception)
-            {
-                throw;
+                return result.ToString();
             }
         }
 
@@ -382,8 +375,7 @@ namespace SafeLib.Helpers
         /// </summary>
         public static string GetDateTimeString(DateTime value)
         {
-            string dateValueString = value.ToString("s");
-            return dateValueString;
+            return value.ToString("s");
         }
 
         /// <summary>

@@ -79,13 +79,12 @@ namespace SafeLib.Helpers.Import
         /// </summary>
         internal static String ParseStringProperty(string nodeName, XElement pwentry)
         {
-            XElement titleNode = pwentry.Element(nodeName);
-            if (titleNode == null)
+            XElement node = pwentry.Element(nodeName);
+            if (node == null)
             {
                 throw new System.Xml.XmlException("Node '" + nodeName + "' not found.");
             }
-            Object titleObj = titleNode.Value;
-            return titleObj.ToString();
+            return node.Value;
         }
         #endregion
 
