@@ -93,21 +93,21 @@ namespace SafeLib.Database
             using (var selectCommand = new SQLiteCommand(selectQuery, _connection))
             {
                 selectCommand.Parameters.Add(new SQLiteParameter("@safeid", _safeId));
-                using (SQLiteDataReader r = selectCommand.ExecuteReader())
+                using (SQLiteDataReader reader = selectCommand.ExecuteReader())
                 {
                     // A missing reader is reported as NO_DATA, the same error type that callers
                     // elsewhere treat as "not found".
-                    if (r == null)
+                    if (reader == null)
                     {
                         throw new ApmException("No data reader (==null)", ApmErrorType.NO_DATA);
                     }
-                    if (r.HasRows)
+                    if (reader.HasRows)
                     {
-                        while (r.Read())
+                        while (reader.Read())
                         {
-                            var id = r.GetString(0);
-                            var dp = new DbPwdataEntry(id, _safePassword, _connection, UsersTable, this, DbUrisTable, DbCategoriesTable, Safe);
-                            items.Add(dp);
+                            var id = reader.GetString(0);
+                            var entry = new DbPwdataEntry(id, _safePassword, _connection, UsersTable, this, DbUrisTable, DbCategoriesTable, Safe);
+                            items.Add(entry);
                         }
                     }
                 }

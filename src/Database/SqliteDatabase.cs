@@ -7,7 +7,6 @@ using Log.Exceptions;
 using SafeLib.Data;
 using SafeLib.Database.Exceptions;
 using SafeLib.Helpers;
-using SafeLib.Database;
 using System.Collections.Generic;
 
 namespace SafeLib.Database {
